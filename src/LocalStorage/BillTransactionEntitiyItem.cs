@@ -1,0 +1,27 @@
+using System;
+using System.Data.Linq.Mapping;
+
+namespace Brarovo.Front.Api.EfstaAt.LocalStorage
+{
+    [Table(Name = "BillTransaction")]
+    internal class BillTransactionEntitiyItem
+    {
+        #region Constructor
+
+        public BillTransactionEntitiyItem() { }
+
+        public BillTransactionEntitiyItem(Guid orderId, string transactionInfo)
+        {
+            OrderId = orderId;
+            TransactionInfo = transactionInfo;
+        }
+
+        [Column(IsPrimaryKey = true, CanBeNull = false)]
+        public Guid OrderId { get; set; }
+
+        [Column(Name = "TransactionInfo", DbType = "NText", UpdateCheck = UpdateCheck.Never)]
+        public string TransactionInfo { get; set; }
+
+        #endregion
+    }
+}
