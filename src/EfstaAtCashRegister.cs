@@ -16,6 +16,7 @@ using Brarovo.Front.Api.Data.Print;
 using Brarovo.Front.Api.Data.Security;
 using Brarovo.Front.Api.Devices;
 using Brarovo.Front.Api.EfstaAt.EfstaAtProtocol;
+using Brarovo.Front.Api.EfstaAt.EfstServices;
 using Brarovo.Front.Api.EfstaAt.Helpers;
 using Brarovo.Front.Api.EfstaAt.LocalStorage;
 using Brarovo.Front.Api.EfstaAt.Resources;

@@ -18,7 +18,7 @@ namespace Brarovo.Front.Api.EfstaAt
         public DeviceSettings DefaultDeviceSettings { get; } = 
             SettingsHelpers.CreateDefault();
 
-        internal static EfstaAtCashRegister Register { private set; get; }
+        internal static CashRegister.EfstaAtCashRegister Register { private set; get; }
         
         #endregion
         #region Properties
@@ -41,7 +41,7 @@ namespace Brarovo.Front.Api.EfstaAt
         {
             if (settings == null) throw new ArgumentNullException(nameof(settings));
             Log.Info("EfstaAtFactory.Create");
-            Register = new EfstaAtCashRegister(deviceId, settings);
+            Register = new CashRegister.EfstaAtCashRegister(deviceId, settings);
             return Register;
         }
 

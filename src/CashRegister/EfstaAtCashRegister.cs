@@ -13,7 +13,6 @@ using Brarovo.Front.Api.Data.Device.Tasks;
 using Brarovo.Front.Api.Data.Orders;
 using Brarovo.Front.Api.Data.Print;
 using Brarovo.Front.Api.Data.Security;
-using Brarovo.Front.Api.Data.View;
 using Brarovo.Front.Api.Devices;
 using Brarovo.Front.Api.EfstaAt.EfstaAtProtocol;
 using Brarovo.Front.Api.EfstaAt.EfstServices;

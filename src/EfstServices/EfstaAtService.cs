@@ -65,7 +65,7 @@ namespace Brarovo.Front.Api.EfstaAt.EfstServices
         /// <param name="auditEvent"></param>
         /// <param name="user">User data (used by such events like PluginStarted, UserLogon, ...)</param>
         /// <param name="descriptionParams">Dynamic params which will be inserted into Dsc.</param>
-        internal static void RegisterAudit(EfstService.AuditEvent auditEvent, IUser user, params object[] descriptionParams)
+        internal static void RegisterAudit(EfstService.AuditEvent auditEvent, IUser user = null, params object[] descriptionParams)
         {
             EfstService.Audit audit = EfstService.Factory.CreateAudit(auditEvent, user, descriptionParams);
             if (EfstaAtPlugin.CacheService.CacheIfNotEmpty(audit))

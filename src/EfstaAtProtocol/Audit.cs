@@ -18,8 +18,11 @@ namespace Brarovo.Front.Api.EfstaAt.EfstaAtProtocol
     /// </remarks>
     sealed class Audit : RequestBase
     {
+        [JsonProperty]
         internal int Code { get; set; }
+        [JsonProperty]
         internal string Title { get; set; }
+        [JsonProperty]
         internal string Dsc { get; set; }
         [JsonProperty("D")]
         internal string DateTime { get; set; }

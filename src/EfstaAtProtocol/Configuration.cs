@@ -1,6 +1,5 @@
 using System;
 using Newtonsoft.Json;
-using Brarovo.Front.Api.Data.License;
 using Brarovo.Front.Api.Data.Organization;
 using Brarovo.Front.Api.EfstaAt.Helpers;
 
@@ -106,6 +105,7 @@ namespace Brarovo.Front.Api.EfstaAt.EfstaAtProtocol
 
     sealed class EfrState
     {
+        [JsonProperty]
         internal string Version { get; set; }
         /// <summary>
         /// Fiscal memory identifier for interchangeable cash registers.

@@ -45,7 +45,7 @@ namespace Brarovo.Front.Api.EfstaAt.EfstaAtProtocol
 		#endregion GetTransactionPrototype
 		#region Audit
 		[PublicAPI]
-		internal static Audit CreateAudit(AuditEvent auditEvent, [CanBeNull] IUser user, params object[] descriptionParams)
+		internal static Audit CreateAudit(AuditEvent auditEvent, [CanBeNull] IUser user = null, params object[] descriptionParams)
 		{
 			return new Audit
 			{

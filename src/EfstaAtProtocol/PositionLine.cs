@@ -48,4 +48,14 @@ namespace Brarovo.Front.Api.EfstaAt.EfstaAtProtocol {
         [JsonIgnore]
         public decimal ResultSum { get; set; } // Not serialize. Sum for result positions
     }
+
+    /// <summary>
+    /// Position line kinds: an item, a text line, a discount of the item before it, a prepayment.
+    /// </summary>
+    internal enum PositionType {
+        Pos,
+        Lin,
+        Mod,
+        Adv
+    }
 }

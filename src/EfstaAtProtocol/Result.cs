@@ -21,4 +21,9 @@ namespace Brarovo.Front.Api.EfstaAt.EfstaAtProtocol {
         [JsonProperty("Warning")]
         internal List<string> DebugMessage { get; set; }
     }
+
+    internal enum ResultCode {
+        OK = 0,
+        Error = 1
+    }
 }

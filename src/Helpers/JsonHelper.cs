@@ -5,12 +5,12 @@ namespace Brarovo.Front.Api.EfstaAt.Helpers
 {
     internal static class JsonHelper
     {
-        internal static string SerializeToJson<T>(T contract, bool logJson = true)
+        internal static string SerializeToJson<T>(this T contract, bool logJson = true, bool prettyPrint = true)
         {
             string result;
             try
             {
-                result = JsonConvert.SerializeObject(contract, Formatting.Indented);
+                result = JsonConvert.SerializeObject(contract, prettyPrint ? Formatting.Indented : Formatting.None);
             }
             catch (System.Exception e)
             {
@@ -23,7 +23,7 @@ namespace Brarovo.Front.Api.EfstaAt.Helpers
             return result;
         }
 
-        internal static T DeserializeFromJson<T>(string json, bool logJson = true)
+        internal static T DeserializeFromJson<T>(this string json, bool logJson = true)
         {
             if (logJson) Log.Info($"{nameof(JsonHelper)}.{nameof(DeserializeFromJson)}:{System.Environment.NewLine}{JToken.Parse(json).ToString(Formatting.Indented)}");
 

@@ -151,7 +151,7 @@ namespace Brarovo.Front.Api.EfstaAt.Helpers
 
         #endregion Handlers Product
 
-        internal static bool CheckTaxPayerNum(string nifNumber)
+        internal static bool CheckTaxPayerNum(this string nifNumber)
         {
             if (string.IsNullOrEmpty(nifNumber)) return false;
 

@@ -79,7 +79,7 @@ namespace Brarovo.Front.Api.EfstaAt.Helpers
             }
         }
 
-        private static Document GenerateBillDocument()
+        internal static Document GenerateBillDocument()
         {
             var document = new Document
             {

@@ -22,4 +22,10 @@ namespace Brarovo.Front.Api.EfstaAt.LocalStorage
             OperationData = operationData;
         }
     }
+
+    internal enum CachedOperationType
+    {
+        Audit,
+        Configuration
+    }
 }

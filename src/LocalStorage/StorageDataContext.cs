@@ -302,7 +302,7 @@ namespace Brarovo.Front.Api.EfstaAt.LocalStorage
             }
             catch (Exception ex)
             {
-                Brarovo.Front.Api.EfstaAt.Log.Error("Database operation failed.", ex);
+                Helpers.Log.Error("Database operation failed.", ex);
                 throw;
             }
         }
@@ -318,7 +318,7 @@ namespace Brarovo.Front.Api.EfstaAt.LocalStorage
             }
             catch (Exception ex)
             {
-                Brarovo.Front.Api.EfstaAt.Log.Error("Database operation failed.", ex);
+                Helpers.Log.Error("Database operation failed.", ex);
                 throw;
             }
         }

@@ -26,7 +26,7 @@ namespace Brarovo.Front.Api.EfstaAt.Ui
             EfrState efrState = null;
             try
             {
-                efrState = EfstaAtService.GetEfrState(checkIfRunning: true);
+                efrState = EfstaAtService.GetEfrState(logFullInfo: true);
             }
             catch (Exception e)
             {

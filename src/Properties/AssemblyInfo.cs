@@ -1,0 +1,5 @@
+using System.Reflection;
+
+[assembly: AssemblyVersion(ThisAssembly.AssemblyVersion)]
+[assembly: AssemblyFileVersion(ThisAssembly.AssemblyFileVersion)]
+[assembly: AssemblyInformationalVersion(ThisAssembly.AssemblyInformationalVersion)]
