@@ -419,8 +419,6 @@ namespace Brarovo.Front.Api.EfstaAt.CashRegister
             var refundTransaction = Factory.CreateRefundBill(chequeTask, oldTransactionInfo, comment);
             var registerTransaction = EfstaAtService.Register(refundTransaction);
 
-            EfstaAtPlugin.DataStorage.RemovePaymentTransaction(chequeTask.OrderId);
-
             return (refundTransaction, registerTransaction);
         }
 

@@ -34,7 +34,7 @@ namespace Brarovo.Front.Api.EfstaAt.EfstaAtProtocol
 				SimpleReceipt = new SimpleReceipt
 				{
 					DateTime = DateTime.Now.ToSortableString(),
-					Total = positions.Sum(p => p.Amount.FromMoneyStringToDecimal()).ToMoneyString(),
+					Total = positions.Sum(p => p.Amount?.FromMoneyStringToDecimal() ?? 0m).ToMoneyString(),
 					TransactionPoint = transactionPoint,
 					Positions = positions,
 					PositionsCount = positions.Count(p => p.Type == PositionType.Pos),

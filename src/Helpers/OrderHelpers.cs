@@ -57,7 +57,7 @@ namespace Brarovo.Front.Api.EfstaAt.Helpers
 
         internal static decimal FromMoneyStringToDecimal(this string value) => decimal.Parse(value, NumberStyles.Number, CultureInfo.InvariantCulture);
 
-        internal static string InverseMoneyString(this string value) => (value.FromMoneyStringToDecimal() * -1).ToMoneyString();
+        internal static string InverseMoneyString(this string value) => value == null ? null : (value.FromMoneyStringToDecimal() * -1).ToMoneyString();
 
         internal static string ToQuantityString(this decimal value) => value.ToString(@"0.000", CultureInfo.InvariantCulture);
 

@@ -77,7 +77,6 @@ namespace Brarovo.Front.Api.Host
     {
         public Guid Id { get; set; } = Guid.NewGuid();
         public string Name { get; set; }
-        /// <summary>Null when the host terminal itself is the main terminal.</summary>
         public ITerminal MainTerminal { get; set; }
         public List<ITerminal> Terminals { get; } = new List<ITerminal>();
         public List<IRestaurantSection> Sections { get; } = new List<IRestaurantSection>();

@@ -51,6 +51,7 @@ namespace Brarovo.Front.Api.Host
             DataStorageDirectoryPath = dataStorageDirectoryPath;
             ApplicationVersion = applicationVersion;
             Group.Terminals.Add(HostTerminal);
+            Group.MainTerminal = HostTerminal;
         }
 
         public string DataStorageDirectoryPath { get; }

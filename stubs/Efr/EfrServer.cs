@@ -77,6 +77,9 @@ namespace Efr
 
         public void Dispose() => Stop();
 
+        /// <summary>The journal as the export writes it, one object per entry (SQ, RN, Kind, D, FN, Voided, Request, Response).</summary>
+        public JObject[] Entries() { lock (sync) return journal.Entries.Select(e => e.ToJson()).ToArray(); }
+
         sealed class Reply
         {
             public int Status = 200;
