@@ -57,6 +57,10 @@ namespace Brarovo.Front.Api.EfstaAt.Tests
             var cashRegister = factory.Create(CashRegisterInfo.Id, Settings(EfrService.Port));
             Assert.Same(EfstaAtFactory.Register, cashRegister);
             Assert.Equal(CashRegisterInfo.Id, cashRegister.DeviceId);
+            var parameters = cashRegister.GetCashRegisterDriverParameters();
+            Assert.True(parameters.IsBillTaskSupported && parameters.ZeroCashOnClose && !parameters.IsCancellationSupported);
+            Assert.Empty(cashRegister.GetQueryInfo().SupportedCommands);
+            Assert.NotNull(cashRegister.GetCashRegisterStatus(new GetCashRegisterStatusTask()));
         }
 
         [Fact]
@@ -248,7 +252,12 @@ namespace Brarovo.Front.Api.EfstaAt.Tests
         {
             var cashRegister = StartedCashRegister();
             var sold = PaidOrder(cashRegister, 7m);
-            var storno = NewOrder(Item("Bacalhau", 7m));
+            var storno = NewOrder(new CompoundItem
+            {
+                Template = new CompoundItemTemplate { Name = "Half and half" },
+                PrimaryComponent = new CompoundItemComponent { Product = Product("Bacalhau"), Price = 3.5m, TaxPercent = 20m },
+                SecondaryComponent = new CompoundItemComponent { Product = Product("Polvo"), Price = 3.5m, TaxPercent = 20m }
+            });
             storno.StornedOrderId = sold.Id;
             var refund = Cheque(storno, 7m);
             refund.IsRefund = true;
@@ -259,7 +268,9 @@ namespace Brarovo.Front.Api.EfstaAt.Tests
 
             var sq = LastSq;
             cashRegister.DoCheque(refund, null, null);
-            Assert.Equal("-7.00", (string)LastTra(sq)["T"]);
+            var receipt = LastTra(sq);
+            Assert.Equal("-7.00", (string)receipt["T"]);
+            Assert.Equal(new[] { "", "-3.50", "-3.50" }, receipt["PosA"].Select(p => (string)p["Amt"] ?? ""));
         }
 
         [Fact]
