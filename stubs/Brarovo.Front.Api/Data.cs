@@ -42,7 +42,7 @@ namespace Brarovo.Front.Api.Data.Assortment
 
 namespace Brarovo.Front.Api.Data.Payments
 {
-    public enum PaymentTypeKind { Cash, Card, Credit, External }
+    public enum PaymentTypeKind { Cash, Card }
     public interface IPaymentType { string Name { get; } PaymentTypeKind Kind { get; } }
 }
 
@@ -160,7 +160,7 @@ namespace Brarovo.Front.Api.UI
 
 namespace Brarovo.Front.Api.Data.Device
 {
-    public enum State { Stopped, Starting, Running, Stopping }
+    public enum State { Stopped, Starting, Running }
 
     public interface ICashRegisterInfo { Guid Id { get; } string Name { get; } int Number { get; } }
 
@@ -196,7 +196,7 @@ namespace Brarovo.Front.Api.Data.Device.Settings
         public string Label { get; set; }
     }
 
-    public enum DeviceNumberSettingKind { Number, Decimal }
+    public enum DeviceNumberSettingKind { Number }
 
     public sealed class DeviceNumberSetting : DeviceSetting
     {

@@ -72,7 +72,6 @@ namespace Brarovo.Front.Api.Host
         public Printer ReceiptChequePrinter { get; } = new Printer { Name = "Receipt printer" };
         public List<(string Caption, Action<(IViewManager vm, IReceiptPrinter printer)> Callback)> MenuButtons { get; } = new List<(string, Action<(IViewManager, IReceiptPrinter)>)>();
         public List<IChequeTaskProcessor> ChequeTaskProcessors { get; } = new List<IChequeTaskProcessor>();
-        public List<ICashRegisterFactory> CashRegisterFactories { get; } = new List<ICashRegisterFactory>();
 
         /// <summary>External operations by terminal, service and method; the plug-in's own go under the host terminal.</summary>
         public Dictionary<(Guid terminalId, string service, string method), Func<object, ITerminal, object>> ExternalOperations { get; } =
@@ -276,7 +275,7 @@ namespace Brarovo.Front.Api.Host
         public IPrinterQueueRef TryGetBillPrinter(IRestaurantSection section, bool allowDefault) =>
             (section as RestaurantSection)?.BillPrinter ?? (allowDefault ? BillPrinter : null);
 
-        public IPrinterQueueRef TryGetReceiptChequePrinter(bool allowDefault) => ReceiptChequePrinter ?? (allowDefault ? BillPrinter : null);
+        public IPrinterQueueRef TryGetReceiptChequePrinter(bool allowDefault) => ReceiptChequePrinter;
 
         public bool Print(IPrinterQueueRef printer, Document document, bool throwOnError)
         {

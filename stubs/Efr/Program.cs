@@ -1,12 +1,9 @@
 /*
  * Stand-in for the EFR fiscal register service: command line entry point.
  * Usage: mono Efr.exe --port <n> [--rn-tt]
- * Serves http://localhost:<n>/ until SIGTERM/SIGINT or Enter on a terminal; keeps running when
- * stdin is closed or not a terminal (started in the background).
+ * Serves http://localhost:<n>/ until SIGTERM or SIGINT.
  */
 using System;
-using System.IO;
-using System.Threading;
 using Mono.Unix;
 using Mono.Unix.Native;
 
@@ -30,7 +27,6 @@ namespace Efr
                 return 2;
             }
 
-            var stop = new ManualResetEvent(false);
             using (var server = new EfrServer(port, rnTT) { Log = s => Console.WriteLine($"{DateTime.Now:HH:mm:ss} {s}") })
             {
                 try { server.Start(); }
@@ -41,23 +37,7 @@ namespace Efr
                 }
                 Console.WriteLine($"EFR stand-in {EfrServer.Version} listening on {server.BaseUrl} (RN_TT {(rnTT ? "on" : "off")})");
 
-                var signals = new[] { new UnixSignal(Signum.SIGTERM), new UnixSignal(Signum.SIGINT) };
-                new Thread(() => { UnixSignal.WaitAny(signals); stop.Set(); }) { IsBackground = true }.Start();
-                if (!Console.IsInputRedirected)
-                {
-                    // a background job reading the terminal gets EIO instead of being stopped
-                    Stdlib.SetSignalAction(Signum.SIGTTIN, SignalAction.Ignore);
-                    new Thread(() =>
-                    {
-                        try
-                        {
-                            using (var stdin = new StreamReader(Console.OpenStandardInput()))
-                                if (stdin.ReadLine() != null) stop.Set();
-                        }
-                        catch (Exception) { }
-                    }) { IsBackground = true }.Start();
-                }
-                stop.WaitOne();
+                UnixSignal.WaitAny(new[] { new UnixSignal(Signum.SIGTERM), new UnixSignal(Signum.SIGINT) });
             }
             Console.WriteLine("EFR stand-in stopped");
             return 0;
