@@ -2,7 +2,8 @@
  * Keeps the plugin's settings (Config) in an XML file beside Storage.sdf in the host's data
  * storage folder. The file is read at first use, or a default is created and saved. A changed EFR
  * address is saved and announced through EfrAddressChanged; CheckVersions audits a new application
- * or plugin version against the stored ones and then stores the running versions.
+ * or plugin version against the stored ones and then stores the running versions. A default file
+ * already holds the running versions, so a fresh install audits no version change.
  */
 using System;
 using System.IO;
@@ -21,10 +22,6 @@ namespace Brarovo.Front.Api.EfstaAt.EfstServices
         private static readonly XmlSerializer Serializer = new XmlSerializer(typeof(Config));
 
         private static Config config;
-        /// <summary>
-        /// True while the settings in use were created by default and no earlier versions are known.
-        /// </summary>
-        private static bool isNew;
 
         internal static event EventHandler<(string host, int port)> EfrAddressChanged;
 
@@ -55,7 +52,6 @@ namespace Brarovo.Front.Api.EfstaAt.EfstServices
                 }
             }
             Log.Info($"{nameof(ConfigService)}. {ConfigFilePath} not found, creating default settings.");
-            isNew = true;
             var result = Config.CreateDefault();
             Save(result);
             return result;
@@ -93,11 +89,10 @@ namespace Brarovo.Front.Api.EfstaAt.EfstServices
                 var current = Config;
                 var appVersion = PluginContext.Integration.GetApplicationVersion();
                 var pluginVersion = AssemblyHelpers.GetPluginVersion();
-                CheckVersion(isNew ? null : current.LastAppVersion, appVersion, AuditEvent.AppMajorVersionChanged, AuditEvent.AppMinorVersionChanged);
-                CheckVersion(isNew ? null : current.LastPluginVersion, pluginVersion, AuditEvent.PluginMajorVersionChanged, AuditEvent.PluginMinorVersionChanged);
+                CheckVersion(current.LastAppVersion, appVersion, AuditEvent.AppMajorVersionChanged, AuditEvent.AppMinorVersionChanged);
+                CheckVersion(current.LastPluginVersion, pluginVersion, AuditEvent.PluginMajorVersionChanged, AuditEvent.PluginMinorVersionChanged);
                 current.LastAppVersion = appVersion;
                 current.LastPluginVersion = pluginVersion;
-                isNew = false;
                 Save(current);
             }
         }

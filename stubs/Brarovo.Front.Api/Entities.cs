@@ -233,8 +233,6 @@ namespace Brarovo.Front.Api.Host
         public List<Document> Printed { get; } = new List<Document>();
     }
 
-    public sealed class ReceiptPrinter : IReceiptPrinter { }
-
     /// <summary>Answers the plug-in's questions from queued answers; an empty queue answers as a user who cancels.</summary>
     public sealed class ViewManager : IViewManager
     {

@@ -162,9 +162,6 @@ namespace Brarovo.Front.Api.Host
             CurrentCultureChanged.OnNext((culture, uiCulture));
         }
 
-        public void PressMenuButton(string caption, IViewManager viewManager) =>
-            MenuButtons.Single(b => b.Caption == caption).Callback((viewManager, new ReceiptPrinter()));
-
         #endregion
         #region Notifications
 
