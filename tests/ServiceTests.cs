@@ -7,6 +7,7 @@ using System.IO.Compression;
 using System.Linq;
 using System.Net;
 using System.Reactive;
+using System.Reflection;
 using System.Threading;
 using Brarovo.Front.Api.Data.Orders;
 using Brarovo.Front.Api.EfstaAt.EfstaAtProtocol;
@@ -259,6 +260,9 @@ namespace Brarovo.Front.Api.EfstaAt.Tests
                 Assert.Equal(live, PosHost.CallExternalOperation<Unit, (string host, int port)>(EfstaAtPlugin.ModuleId, Sync, "GetEfrAddress", Unit.Default, PosHost.HostTerminal));
                 PosHost.ChangeTerminal(other);
                 PosHost.ChangeTerminal(PosHost.HostTerminal); // the main terminal itself is not sent to
+                // the service attaches its address handler on the task pool
+                var handler = typeof(ConfigService).GetField(nameof(ConfigService.EfrAddressChanged), BindingFlags.NonPublic | BindingFlags.Static);
+                WaitFor(() => handler.GetValue(null) != null);
                 ConfigService.UpdateEfrAddress("efr.lan", 8081, "test");
                 WaitFor(() => { lock (received) return received.Count == 3; });
                 ConfigService.UpdateEfrAddress("localhost", EfrService.Port, "tests");
