@@ -31,7 +31,7 @@ namespace Brarovo.Front.Api.Data.Common
 namespace Brarovo.Front.Api.Data.Security
 {
     public interface IUser { Guid Id { get; } string Code { get; } string Name { get; } }
-    public interface ICredentials { IUser User { get; } }
+    public interface ICredentials { }
 }
 
 namespace Brarovo.Front.Api.Data.Assortment

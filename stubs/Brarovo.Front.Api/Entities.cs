@@ -26,8 +26,6 @@ namespace Brarovo.Front.Api.Host
         public string Name { get; set; }
     }
 
-    public sealed class Credentials : ICredentials { public IUser User { get; set; } }
-
     public sealed class Product : IProduct
     {
         public Guid Id { get; set; } = Guid.NewGuid();
@@ -233,34 +231,21 @@ namespace Brarovo.Front.Api.Host
         public List<Document> Printed { get; } = new List<Document>();
     }
 
-    /// <summary>Answers the plug-in's questions from queued answers; an empty queue answers as a user who cancels.</summary>
+    /// <summary>Answers the plug-in's questions from queued answers; an empty queue, and the calendar, answer as a user who cancels.</summary>
     public sealed class ViewManager : IViewManager
     {
         public Queue<string> KeyboardAnswers { get; } = new Queue<string>();
         public Queue<bool> YesNoAnswers { get; } = new Queue<bool>();
-        public Queue<DateTime?> CalendarAnswers { get; } = new Queue<DateTime?>();
-        public List<string> Shown { get; } = new List<string>();
 
-        public string ShowKeyboard(string title, string initialText = "", bool isMultiline = false, int maxLength = 255)
-        {
-            Shown.Add(title);
-            return KeyboardAnswers.Count > 0 ? KeyboardAnswers.Dequeue() : null;
-        }
+        public string ShowKeyboard(string title, string initialText = "", bool isMultiline = false, int maxLength = 255) =>
+            KeyboardAnswers.Count > 0 ? KeyboardAnswers.Dequeue() : null;
 
-        public bool ShowYesNoPopup(string title, string message)
-        {
-            Shown.Add(title + ": " + message);
-            return YesNoAnswers.Count > 0 && YesNoAnswers.Dequeue();
-        }
+        public bool ShowYesNoPopup(string title, string message) => YesNoAnswers.Count > 0 && YesNoAnswers.Dequeue();
 
-        public DateTime? ShowCalendarPopup(DateTime initialDate, string title, DateTime? minDate = null)
-        {
-            Shown.Add(title);
-            return CalendarAnswers.Count > 0 ? CalendarAnswers.Dequeue() : null;
-        }
+        public DateTime? ShowCalendarPopup(DateTime initialDate, string title, DateTime? minDate = null) => null;
 
-        public void ShowErrorPopup(string message) => Shown.Add(message);
+        public void ShowErrorPopup(string message) { }
 
-        public void ChangeProgressBarMessage(string message) => Shown.Add(message);
+        public void ChangeProgressBarMessage(string message) { }
     }
 }

@@ -65,7 +65,6 @@ namespace Brarovo.Front.Api.Host
         public List<CafeSession> CafeSessions { get; } = new List<CafeSession>();
         public Dictionary<Guid, IOrder> Orders { get; } = new Dictionary<Guid, IOrder>();
         public Dictionary<string, string> CustomData { get; } = new Dictionary<string, string>();
-        public Dictionary<string, IUser> UsersByPin { get; } = new Dictionary<string, IUser>();
         public IUser CurrentUser { get; private set; }
         public Printer ReportPrinter { get; } = new Printer { Name = "Report printer" };
         public Printer BillPrinter { get; } = new Printer { Name = "Bill printer" };
@@ -247,8 +246,8 @@ namespace Brarovo.Front.Api.Host
         public IOrder TryGetOrderById(Guid id) => Orders.TryGetValue(id, out var order) ? order : null;
         public IUser GetCurrentUser() => CurrentUser;
 
-        public ICredentials AuthenticateByPin(string pin) =>
-            UsersByPin.TryGetValue(pin, out var user) ? new Credentials { User = user } : throw new UnauthorizedAccessException("Unknown PIN.");
+        /// <summary>This host knows no PIN users.</summary>
+        public ICredentials AuthenticateByPin(string pin) => throw new UnauthorizedAccessException("Unknown PIN.");
 
         public string TryGetCustomData(string key) => CustomData.TryGetValue(key, out var value) ? value : null;
 
