@@ -35,7 +35,7 @@ namespace Brarovo.Front.Api.EfstaAt
 
         private readonly IDisposable resources;
 
-        internal const string PluginPin = "12344321";
+        internal static string PluginPin => Properties.Settings.Default.PluginPin;
 
         public Guid DeviceId { get; }
 
@@ -230,7 +230,7 @@ namespace Brarovo.Front.Api.EfstaAt
             return (transaction, result);
         }
 
-        private (Transaction, RootTransactionCompletion) DoRefund(ChequeTask chequeTask, IViewManager viewManager)
+        private (Transaction, RootTransactionCompletion) DoRefund(ChequeTask chequeTask, IViewManager viewManager, out Guid refundedOrderId)
         {
             Log.Info($"Start of payment return for order #{chequeTask.OrderNumber} ({chequeTask.OrderId}).");
 
@@ -292,6 +292,7 @@ namespace Brarovo.Front.Api.EfstaAt
                 Log.Warn($"Payment return reason is not specified for order #{chequeTask.OrderNumber} ({chequeTask.OrderId}).");
             }
 
+            refundedOrderId = transactionInfo.OrderId;
             var info = JsonHelper.DeserializeFromJson<TransactionInfo>(transactionInfo.TransactionInfo, true);
 
             var transaction = Factory.CreateRefundBill(chequeTask, info, returnReason);
@@ -312,6 +313,7 @@ namespace Brarovo.Front.Api.EfstaAt
 
             (Transaction transaction, RootTransactionCompletion registerResult) operation;
             var billOrder = PluginContext.Operations.TryGetOrderById(chequeTask.OrderId);
+            var refundedOrderId = chequeTask.OrderId;
 
             if (!chequeTask.IsRefund)
             {
@@ -337,7 +339,7 @@ namespace Brarovo.Front.Api.EfstaAt
             }
             else
             {
-                operation = DoRefund(chequeTask, viewManager);
+                operation = DoRefund(chequeTask, viewManager, out refundedOrderId);
             }
 
             EfstaAtService.CheckError(operation.registerResult.TraC.Result);
@@ -350,7 +352,7 @@ namespace Brarovo.Front.Api.EfstaAt
             }
             else
             {
-                EfstaAtPlugin.DataStorage.RemovePaymentTransaction(chequeTask.OrderId);
+                EfstaAtPlugin.DataStorage.RemovePaymentTransaction(refundedOrderId);
             }
 
             PrintLastTransaction(PluginContext.Operations, billOrder);
@@ -381,7 +383,8 @@ namespace Brarovo.Front.Api.EfstaAt
             if (cafeSession == null)
             {
                 reportInfoCashRegister = PluginContext.Operations.GetCashRegisterInfoById(settings.DeviceId.Value);
-                session = PluginContext.Operations.TryGetCafeSessionByCashRegister(reportInfoCashRegister);
+                session = PluginContext.Operations.TryGetCafeSessionByCashRegister(reportInfoCashRegister)
+                          ?? throw new DeviceException(EfstaAtResources.CafeSessionIsClosedError);
             }
             else
             {

@@ -152,6 +152,18 @@ namespace Brarovo.Front.Api.EfstaAt.Tests
         }
 
         [Fact]
+        public void Change_IsTakenFromTheFirstCashPaymentCoveringIt_ElseFromACardPayment()
+        {
+            var order = NewOrder(Item("Polvo", 30m));
+            var twoNotes = Cheque(order, 20m);
+            twoNotes.CashPayments.Add(new ChequePayment { Name = "Cash", Sum = 20m });
+            var byCard = Cheque(order, 0m, new ChequePayment { Name = "Visa", Sum = 35m, PaymentRegisterId = "creditcard" });
+
+            Assert.Equal(new[] { "10.00", "20.00" }, Factory.CreateOrderTransaction(twoNotes, order).SimpleReceipt.Payments.Select(p => p.Amount));
+            Assert.Equal("30.00", Factory.CreateOrderTransaction(byCard, order).SimpleReceipt.Payments.Single().Amount);
+        }
+
+        [Fact]
         public void PositionLines_FromCompoundAndServiceItems_SkipDeletedOnes()
         {
             var pizza = new CompoundItem
@@ -274,6 +286,29 @@ namespace Brarovo.Front.Api.EfstaAt.Tests
         }
 
         [Fact]
+        public void Refund_OfPastShiftOrder_IsBuiltFromItsStoredSale_AndRemovesIt()
+        {
+            var cashRegister = StartedCashRegister();
+            var order = NewOrder(Item("Bacalhau", 12.5m), Item("Bacalhau", 10m));
+            cashRegister.DoCheque(Cheque(order, 22.5m), ViewManager, null);
+            PosHost.Orders.Remove(order.Id);
+            var refund = Cheque(order, 22.5m);
+            refund.OrderId = Guid.NewGuid();
+            refund.IsRefund = true;
+            PosHost.CustomData[$"PastOrderId_{refund.Id}"] = order.Id.ToString();
+            refund.Sales.Add(new ChequeSale { Name = "Polvo", Amount = 1m, Sum = 22.5m });
+            Assert.Throws<InvalidOperationException>(() => cashRegister.DoCheque(refund, null, null));
+            Assert.NotNull(EfstaAtPlugin.DataStorage.TryGetPaymentTransaction(order.Id));
+
+            refund.Sales = new List<ChequeSale> { new ChequeSale { Name = "Bacalhau", Amount = 1m, Sum = 12.5m }, new ChequeSale { Name = "Bacalhau", Amount = 1m, Sum = 10m } };
+            var sq = LastSq;
+            cashRegister.DoCheque(refund, null, null);
+
+            Assert.Equal(new[] { "Bacalhau -22.50 -2.000" }, LastTra(sq)["PosA"].Select(p => $"{p["Dsc"]} {p["Amt"]} {p["Qty"]}"));
+            Assert.Null(EfstaAtPlugin.DataStorage.TryGetPaymentTransaction(order.Id));
+        }
+
+        [Fact]
         public void EfrRefusal_ReachesTheHostAsDeviceException_AndKeepsTheSale()
         {
             var cashRegister = StartedCashRegister();
@@ -310,7 +345,8 @@ namespace Brarovo.Front.Api.EfstaAt.Tests
             cashRegister.DoBillCheque(new BillTask { OrderId = order.Id, IsRefund = true }, ViewManager);
             Assert.Single(Journal(sq, "Void"));
             Assert.Null(EfstaAtPlugin.DataStorage.TryGetBillTransaction(order.Id));
-            Assert.Throws<OperationCanceledException>(() => cashRegister.DoBillCheque(new BillTask { OrderId = order.Id, IsRefund = true }, ViewManager));
+            Assert.Contains("no stored bill",
+                Assert.Throws<OperationCanceledException>(() => cashRegister.DoBillCheque(new BillTask { OrderId = order.Id, IsRefund = true }, ViewManager)).Message);
         }
 
         [Fact]
@@ -328,6 +364,12 @@ namespace Brarovo.Front.Api.EfstaAt.Tests
             Assert.Equal("Z_REPORT", Printed(PosHost.ReportPrinter)[0]);
             var audit = Journal(sq, "Audit").Single();
             Assert.Equal(($"Cash shift closure #{session.Number} opened at {session.OpenTime.ToCustomString()}", "Ana"), ((string)audit["Dsc"], (string)audit["OprN"]));
+
+            PosHost.CloseCafeSession((Host.CafeSession)session);
+            sq = LastSq;
+            Assert.Equal(EfstaAtResources.CafeSessionIsClosedError,
+                Assert.Throws<DeviceException>(() => cashRegister.DoZReport(null, new ZReportTask(), Cashier, ViewManager)).Message);
+            Assert.Empty(Journal(sq, "Tra"));
         }
 
         [Fact]

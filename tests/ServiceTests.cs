@@ -378,6 +378,7 @@ namespace Brarovo.Front.Api.EfstaAt.Tests
             Assert.Equal("Configuration refused", Assert.Throws<DeviceException>(() => EfstaAtService.CheckError(refused)).Message);
             Assert.Equal(EfstaAtResources.EfrDataExchangeError,
                 Assert.Throws<DeviceException>(() => EfstaAtService.CheckError(new Result { ResultCode = ResultCode.Error })).Message);
+            Assert.Equal("E1, E2", JsonConvert.DeserializeObject<Result>(@"{""RC"":1,""ErrorCode"":[""E1"",""E2""]}").ErrorCodeStr);
 
             var mark = LogLines().Length;
             EfstaAtService.CheckError(new Result { DebugMessage = new List<string> { "Paper low" } });

@@ -83,6 +83,15 @@ namespace Brarovo.Front.Api.EfstaAt.Tests
         }
 
         [Fact]
+        public void Storage_APaymentTransactionIsCreatedWithoutPrepayments()
+        {
+            var orderId = Guid.NewGuid();
+            EfstaAtPlugin.DataStorage.CreatePaymentTransaction(orderId, "{}");
+
+            Assert.False(EfstaAtPlugin.DataStorage.HasPrePaymentTransactionInOrder(orderId));
+        }
+
+        [Fact]
         public void Storage_QueuedOperations_ComeBackInOrder_UntilRemoved()
         {
             var storage = new Storage();

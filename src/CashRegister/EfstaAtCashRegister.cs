@@ -95,7 +95,8 @@ namespace Brarovo.Front.Api.EfstaAt.CashRegister
             if (cafeSession == null)
             {
                 cashRegisterInfo = PluginContext.Operations.GetCashRegisterInfoById(settings.DeviceId.Value);
-                reportedCafeSession = PluginContext.Operations.TryGetCafeSessionByCashRegister(cashRegisterInfo);
+                reportedCafeSession = PluginContext.Operations.TryGetCafeSessionByCashRegister(cashRegisterInfo)
+                                      ?? throw new DeviceException(EfstaAtResources.CafeSessionIsClosedError);
             }
             else
             {
@@ -137,7 +138,7 @@ namespace Brarovo.Front.Api.EfstaAt.CashRegister
 
         #region custom methods
 
-        internal const string PluginPin = "12344321";
+        internal static string PluginPin => Properties.Settings.Default.PluginPin;
 
         private static ICredentials GetCredentials(IOperationService os)
         {
@@ -282,6 +283,7 @@ namespace Brarovo.Front.Api.EfstaAt.CashRegister
             
             var order = PluginContext.Operations.TryGetOrderById(chequeTask.OrderId);
             var isPrePayment = IsPrePayment(chequeTask);
+            var refundedOrderId = chequeTask.OrderId;
 
             if (!chequeTask.IsRefund)
             {
@@ -292,7 +294,7 @@ namespace Brarovo.Front.Api.EfstaAt.CashRegister
             }
             else
             {
-                registerResult = DoRefund(chequeTask, viewManager);
+                registerResult = DoRefund(chequeTask, viewManager, out refundedOrderId);
             }
 
             EfstaAtService.CheckError(registerResult.Item2.TraC.Result);
@@ -306,7 +308,7 @@ namespace Brarovo.Front.Api.EfstaAt.CashRegister
             }
             else
             {
-                EfstaAtPlugin.DataStorage.RemovePaymentTransaction(chequeTask.OrderId);
+                EfstaAtPlugin.DataStorage.RemovePaymentTransaction(refundedOrderId);
             }
 
             var receiptMarkup = PrintDocumentGenerator.GetDocument(chequeTask.TextAfterCheque.Markup);
@@ -353,7 +355,7 @@ namespace Brarovo.Front.Api.EfstaAt.CashRegister
             return (transaction, registerTransaction);
         }
 
-        private (Transaction Item1, RootTransactionCompletion Item2) DoRefund(ChequeTask chequeTask, IViewManager viewManager)
+        private (Transaction Item1, RootTransactionCompletion Item2) DoRefund(ChequeTask chequeTask, IViewManager viewManager, out Guid refundedOrderId)
         {
 
             Log.Info($"Start of payment return for order #{chequeTask.OrderNumber} ({chequeTask.OrderId}).");
@@ -413,6 +415,7 @@ namespace Brarovo.Front.Api.EfstaAt.CashRegister
                 Log.Warn($"Payment return reason is not specified for order #{chequeTask.OrderNumber} ({chequeTask.OrderId}).");
             }
 
+            refundedOrderId = transactionItem.OrderId;
             var oldTransactionInfo =
                 JsonHelper.DeserializeFromJson<TransactionInfo>(transactionItem.TransactionInfo);
 

@@ -152,7 +152,8 @@ namespace Brarovo.Front.Api.EfstaAt.EfstaAtProtocol
 			decimal changeSum = payments.Sum(p => p.Amount.FromMoneyStringToDecimal()) - order.ResultSum;
 			if (changeSum > 0)
 			{
-				var cashPayment = payments.Single(p => p.IsCash && p.Amount.FromMoneyStringToDecimal() >= changeSum);
+				var cashPayment = payments.FirstOrDefault(p => p.IsCash && p.Amount.FromMoneyStringToDecimal() >= changeSum)
+					?? payments.First(p => p.Amount.FromMoneyStringToDecimal() >= changeSum);
 				Log.Info($"Payment item ({cashPayment.PaymentGroup}) sum after deducting change: {cashPayment.Amount} - {changeSum} = {cashPayment.Amount.FromMoneyStringToDecimal() - changeSum}");
 				cashPayment.Amount = (cashPayment.Amount.FromMoneyStringToDecimal() - changeSum).ToMoneyString();
 			}
@@ -380,7 +381,9 @@ namespace Brarovo.Front.Api.EfstaAt.EfstaAtProtocol
 			var positions = new List<PositionLine>();
 			foreach (var sale in chequeTask.Sales)
 			{
-				var line = transaction.SimpleReceipt.Positions.FirstOrDefault(x => x.Description.Equals(sale.Name));
+				var original = transaction.SimpleReceipt.Positions.FirstOrDefault(x => x.Description.Equals(sale.Name))
+					?? throw new InvalidOperationException($"Original transaction has no position {sale.Name}.");
+				var line = new PositionLine { Description = original.Description, Price = original.Price, TaxGroup = original.TaxGroup };
 				line.Amount = sale.Sum.Value.ToMoneyString();
 				line.Quantity = sale.Amount.Value.ToQuantityString();
 				line.ResultSum = sale.Sum.Value;
@@ -399,7 +402,7 @@ namespace Brarovo.Front.Api.EfstaAt.EfstaAtProtocol
 				})
 				.ToList();
 			transaction.SimpleReceipt.TaxArray = null;
-			transaction.SimpleReceipt.PositionsCount = positions.Count;
+			transaction.SimpleReceipt.PositionsCount = transaction.SimpleReceipt.Positions.Count;
 			transaction.SimpleReceipt.DateTime = DateTime.Now.ToSortableString();
 			return transaction;
 		}
@@ -444,6 +447,10 @@ namespace Brarovo.Front.Api.EfstaAt.EfstaAtProtocol
 				if (billTransaction != null)
 				{
 					transactionInfo = billTransaction.TransactionInfo.DeserializeFromJson<TransactionInfo>(true);
+				}
+				else
+				{
+					throw new InvalidOperationException($"There is no stored bill transaction to void for order {billTask.OrderId}.");
 				}
 				transactionCompletion = transactionInfo.TransactionResponseData.TraC;
 				transactionCompletion.SimpleReceipt.Positions = transactionInfo.TransactionData.SimpleReceipt.Positions;

@@ -11,9 +11,9 @@ namespace Brarovo.Front.Api.EfstaAt.EfstaAtProtocol {
         internal ResultCode ResultCode { get; set; }
 
         [JsonProperty("ErrorCode")]
-        internal JValue ErrorCode { get; set; }
+        internal JToken ErrorCode { get; set; }
 
-        internal string ErrorCodeStr => ErrorCode?.HasValues == true ? string.Join(", ", ErrorCode.ToObject<List<string>>()) : ErrorCode?.ToObject<string>();
+        internal string ErrorCodeStr => ErrorCode is JArray ? string.Join(", ", ErrorCode.ToObject<List<string>>()) : ErrorCode?.ToObject<string>();
 
         [JsonProperty]
         internal string UserMessage { get; set; }

@@ -109,20 +109,28 @@ namespace Brarovo.Front.Api.EfstaAt.Helpers
                         var report = EfstaAtService.GetSAFTReport(dateFrom.Value, dateTill.Value, state.RN);
 
                         var openWindow = OpenFileDialogWindow();
-                        var saveFileDialog = new SaveFileDialog
+                        try
                         {
-                            Filter = "ZIP-file (*.zip)|*.zip"
-                        };
-                        if (saveFileDialog.ShowDialog() == true)
-                        {
-                            var stream = saveFileDialog.OpenFile();
-                            if (stream != null)
+                            var saveFileDialog = new SaveFileDialog
                             {
-                                stream.Write(report, 0, report.Length);
-                                stream.Close();
+                                Filter = "ZIP-file (*.zip)|*.zip"
+                            };
+                            if (saveFileDialog.ShowDialog() == true)
+                            {
+                                using (var stream = saveFileDialog.OpenFile())
+                                {
+                                    if (stream != null)
+                                    {
+                                        stream.Write(report, 0, report.Length);
+                                        stream.Close();
+                                    }
+                                }
                             }
                         }
-                        openWindow.Close();
+                        finally
+                        {
+                            openWindow.Close();
+                        }
                     }
                     catch (WebException e)
                     {
@@ -131,6 +139,7 @@ namespace Brarovo.Front.Api.EfstaAt.Helpers
                     catch (System.Exception e)
                     {
                         PluginContext.Log.Error(e.ToString());
+                        param.viewManager.ShowErrorPopup(e.Message);
                     }
                 }));
             }

@@ -187,7 +187,7 @@ namespace Brarovo.Front.Api.EfstaAt.LocalStorage
         {
             using (var db = GetDataContext())
             {
-                db.CreatePaymentTransaction(orderId, transactionInfo, transactionInfo);
+                db.CreatePaymentTransaction(orderId, transactionInfo, string.Empty);
             }
         }
 

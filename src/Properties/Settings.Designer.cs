@@ -1,6 +1,7 @@
 //------------------------------------------------------------------------------
 // The plug-in's receipt settings: the names of the text-after-cheque sections whose contents are
-// added to the EFR receipt's header and footer. Each defaults to its own name.
+// added to the EFR receipt's header and footer. Each defaults to its own name. PluginPin, the PIN
+// that the plug-in authenticates with at the host, has no default: it is set in the host's config.
 //------------------------------------------------------------------------------
 
 namespace Brarovo.Front.Api.EfstaAt.Properties {
@@ -51,6 +52,15 @@ namespace Brarovo.Front.Api.EfstaAt.Properties {
         public string AdditionalToFiscalReceiptFooterEnd {
             get {
                 return ((string)(this["AdditionalToFiscalReceiptFooterEnd"]));
+            }
+        }
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("")]
+        public string PluginPin {
+            get {
+                return ((string)(this["PluginPin"]));
             }
         }
     }
