@@ -122,7 +122,6 @@ namespace Brarovo.Front.Api.EfstaAt.Helpers
                                     if (stream != null)
                                     {
                                         stream.Write(report, 0, report.Length);
-                                        stream.Close();
                                     }
                                 }
                             }
