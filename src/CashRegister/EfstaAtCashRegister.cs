@@ -21,14 +21,13 @@ using Brarovo.Front.Api.EfstaAt.LocalStorage;
 using Brarovo.Front.Api.EfstaAt.Resources;
 using Brarovo.Front.Api.Exceptions;
 using Brarovo.Front.Api.UI;
-using Brarovo.Front.Api.EfstaAt;
 
 namespace Brarovo.Front.Api.EfstaAt.CashRegister
 {
     public sealed class EfstaAtCashRegister : ICashRegister
     {
         private static readonly TimeSpan MaxCafeSessionDuration = TimeSpan.FromDays(1);
-        private static IOperationService PCO = PluginContext.Operations;
+        private static IOperationService Operations = PluginContext.Operations;
 
         private CashRegisterSettings settings;
         private readonly IDisposable resources;
@@ -256,9 +255,9 @@ namespace Brarovo.Front.Api.EfstaAt.CashRegister
 
             var transactionInfo = JsonHelper.SerializeToJson(new TransactionInfo(transaction, registerResult));
 
-            var order = PCO.GetOrderById(billTask.OrderId);
+            var order = Operations.GetOrderById(billTask.OrderId);
             var receiptMarkup = PrintDocumentGenerator.GetDocument(null);
-            PrintLastTransaction(PCO, order, receiptMarkup);
+            PrintLastTransaction(Operations, order, receiptMarkup);
 
             if (!billTask.IsRefund)
             {
@@ -279,7 +278,7 @@ namespace Brarovo.Front.Api.EfstaAt.CashRegister
             CheckState();
             CheckDayShiftTimeout();
 
-            (Transaction Item1, RootTransactionCompletion Item2) registerResult;
+            (Transaction transaction, RootTransactionCompletion registerResult) operation;
             
             var order = PluginContext.Operations.TryGetOrderById(chequeTask.OrderId);
             var isPrePayment = IsPrePayment(chequeTask);
@@ -289,20 +288,20 @@ namespace Brarovo.Front.Api.EfstaAt.CashRegister
             {
                 CashRegisterResult newCashRegisterResult = null;
                 var transaction = Factory.CreateOrderTransaction(chequeTask, order, isPrePayment);
-                registerResult = CreateInvoiceTransaction(chequeTask, transaction, ref newCashRegisterResult);
+                operation = CreateInvoiceTransaction(chequeTask, transaction, ref newCashRegisterResult);
                 if (newCashRegisterResult != null) return newCashRegisterResult;
             }
             else
             {
-                registerResult = DoRefund(chequeTask, viewManager, out refundedOrderId);
+                operation = DoRefund(chequeTask, viewManager, out refundedOrderId);
             }
 
-            EfstaAtService.CheckError(registerResult.Item2.TraC.Result);
+            EfstaAtService.CheckError(operation.registerResult.TraC.Result);
 
             if (!chequeTask.IsRefund)
             {
                 var transactionInfo =
-                    JsonHelper.SerializeToJson(new TransactionInfo(registerResult.Item1, registerResult.Item2));
+                    JsonHelper.SerializeToJson(new TransactionInfo(operation.transaction, operation.registerResult));
 
                 EfstaAtPlugin.DataStorage.UpdatePaymentTransaction(chequeTask.OrderId, transactionInfo, isPrePayment);
             }
@@ -315,7 +314,7 @@ namespace Brarovo.Front.Api.EfstaAt.CashRegister
             PrintLastTransaction(PluginContext.Operations, order, receiptMarkup);
             UpdateDBRegisterData(chequeTask);
 
-            return GetCashRegisterData(registerResult.Item2.TraC, registerResult.Item1);
+            return GetCashRegisterData(operation.registerResult.TraC, operation.transaction);
         }
 
         private static bool IsPrePayment(ChequeTask chequeTask)
@@ -338,7 +337,7 @@ namespace Brarovo.Front.Api.EfstaAt.CashRegister
             }
         }
 
-        private (Transaction Item1, RootTransactionCompletion Item2) CreateInvoiceTransaction(ChequeTask chequeTask, Transaction transaction, ref CashRegisterResult registerResult)
+        private (Transaction transaction, RootTransactionCompletion registerResult) CreateInvoiceTransaction(ChequeTask chequeTask, Transaction transaction, ref CashRegisterResult registerResult)
         {
 
             Log.Info($"Start of payment for order #{chequeTask.OrderNumber} ({chequeTask.OrderId}).");
@@ -355,7 +354,7 @@ namespace Brarovo.Front.Api.EfstaAt.CashRegister
             return (transaction, registerTransaction);
         }
 
-        private (Transaction Item1, RootTransactionCompletion Item2) DoRefund(ChequeTask chequeTask, IViewManager viewManager, out Guid refundedOrderId)
+        private (Transaction transaction, RootTransactionCompletion registerResult) DoRefund(ChequeTask chequeTask, IViewManager viewManager, out Guid refundedOrderId)
         {
 
             Log.Info($"Start of payment return for order #{chequeTask.OrderNumber} ({chequeTask.OrderId}).");
@@ -489,14 +488,14 @@ namespace Brarovo.Front.Api.EfstaAt.CashRegister
 
             var chequeCash = chequeTask.CashPayment;
             var chequeCard = chequeTask.CardPayments.Sum(p => p.Sum);
-            var div = chequeCash - (chequeTask.ResultSum - chequeCard);
-            var deltaCash = Math.Max(0, chequeTask.CashPayment - div);
+            var change = chequeCash - (chequeTask.ResultSum - chequeCard);
+            var deltaCash = Math.Max(0, chequeTask.CashPayment - change);
 
             Log.Info($"DB update:" +
                 $"\nResult sum : {chequeTask.ResultSum}" +
                 $"\nCash: {chequeCash}" +
                 $"\nCard: {chequeCard}" +
-                $"\nDiff: {div}" +
+                $"\nDiff: {change}" +
                 $"\n{tipsInfo})");
 
             return UpdateDBRegisterData(sign * deltaCash, sign * chequeTask.ResultSum);
