@@ -216,7 +216,6 @@ namespace Brarovo.Front.Api.EfstaAt
                 throw new DeviceException($"There is stored transaction to payment of order #{chequeTask.OrderNumber} ({chequeTask.OrderId}).");
             }
 
-            // OPENSUPP-19580
             var prepayTransactionInfo = EfstaAtPlugin.DataStorage.TryGetBillTransaction(chequeTask.OrderId)?.TransactionInfo;
             if (!string.IsNullOrEmpty(prepayTransactionInfo))
             {
@@ -250,7 +249,7 @@ namespace Brarovo.Front.Api.EfstaAt
             var transactionInfo = EfstaAtPlugin.DataStorage.TryGetPaymentTransaction(refundingOrderId);
             if (transactionInfo == null)
             {
-                // Refund returning for storno order, see #873415
+                // Refund returning for storno order
                 if (refundingOrder?.StornedOrderId != null)
                 {
                     transactionInfo = EfstaAtPlugin.DataStorage.TryGetPaymentTransaction(refundingOrder.StornedOrderId.Value);
@@ -268,7 +267,6 @@ namespace Brarovo.Front.Api.EfstaAt
             {
                 do
                 {
-                    // OPENSUPP-14214
                     // ReSharper disable once StringLiteralTypo
                     returnReason = viewManager.ShowKeyboard(
                         string.Format(EfstaAtResources.InputPaymentReturnReasonTitleFormat, chequeTask.OrderNumber),
@@ -404,15 +402,15 @@ namespace Brarovo.Front.Api.EfstaAt
             }
 
             var closeTransaction = Factory.CreateCafeSessionClosedTransaction();
-            var closeFuptrResult = EfstaAtService.Register(closeTransaction);
+            var closeResult = EfstaAtService.Register(closeTransaction);
 
-            EfstaAtService.CheckError(closeFuptrResult.TraC.Result);
+            EfstaAtService.CheckError(closeResult.TraC.Result);
 
             EfstaAtService.RegisterAudit(
                 AuditEvent.CafeSessionClosed,
                 cashier,
                 session.Number,
-                session.OpenTime.ToCustomString()); // OPENSUPP-21664
+                session.OpenTime.ToCustomString());
 
             PrintDocument(PluginContext.Operations.GetReportPrinter(), reportDoc, cashier);
 
@@ -438,11 +436,11 @@ namespace Brarovo.Front.Api.EfstaAt
             {
                 xReportDoc = PluginContext.Operations.GetReportMarkupById("X_REPORT", reportInfoCashRegister);
 
-                // Wait print X/Z report, see #833824: EFR750 complaing on printing X/Z report twice, [CL-1888]
-                var printResult = Factory.PrintCustomDocumentTransaction(cashier);
-                var transaction = EfstaAtService.Register(printResult);
+                // Wait print X/Z report: EFR750 complaing on printing X/Z report twice
+                var printTransaction = Factory.PrintCustomDocumentTransaction(cashier);
+                var printResult = EfstaAtService.Register(printTransaction);
 
-                EfstaAtService.CheckError(transaction.TraC.Result);
+                EfstaAtService.CheckError(printResult.TraC.Result);
             }
             catch (Exception ex)
             {

@@ -46,14 +46,14 @@ namespace Brarovo.Front.Api.EfstaAt.LocalStorage
 
             // Each script checks before it changes the schema, so running all three on every start
             // leaves an up-to-date file unchanged.
-            UpdateScript_SOP_182();
-            UpdateScript_SOP_470();
-            UpdateScript_SOP_459();
+            CreateBillTransactionTable();
+            AddPrePaymentsColumn();
+            CreateCacheRegisterStateTable();
 
             Log.Info("Db opened");
         }
 
-        private void UpdateScript_SOP_459()
+        private void CreateCacheRegisterStateTable()
         {
             using (var db = GetDataContext())
             {
@@ -71,7 +71,7 @@ namespace Brarovo.Front.Api.EfstaAt.LocalStorage
             }
         }
 
-        private void UpdateScript_SOP_182()
+        private void CreateBillTransactionTable()
         {
             using (var db = GetDataContext())
             {
@@ -86,7 +86,7 @@ namespace Brarovo.Front.Api.EfstaAt.LocalStorage
             }
         }
 
-        private void UpdateScript_SOP_470()
+        private void AddPrePaymentsColumn()
         {
             var tableName = "PaymentTransactions";
             var columnName = "PrePayments";
