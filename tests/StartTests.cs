@@ -72,14 +72,14 @@ namespace Brarovo.Front.Api.EfstaAt.Tests
         public void Storage_NewShiftInheritsCash_AndAddsDeltas()
         {
             var storage = EfstaAtPlugin.DataStorage;
-            var last = storage.GetCacheLastRegisterState().Session;
-            var previous = storage.CreateOrUpdateCacheRegisterState(last + 1, 100m, 40m);
+            var last = storage.GetLastCashRegisterState().Session;
+            var previous = storage.CreateOrUpdateCashRegisterState(last + 1, 100m, 40m);
 
-            var state = storage.CreateOrUpdateCacheRegisterState(last + 2, 20m, 20m);
+            var state = storage.CreateOrUpdateCashRegisterState(last + 2, 20m, 20m);
 
-            Assert.Equal(previous.Cache + 20m, state.Cache);
+            Assert.Equal(previous.Cash + 20m, state.Cash);
             Assert.Equal(20m, state.TotalIncome);
-            Assert.Equal(previous.Cache + 20m, storage.GetCacheRegisterState(last + 2).Cache);
+            Assert.Equal(previous.Cash + 20m, storage.GetCashRegisterState(last + 2).Cash);
         }
 
         [Fact]

@@ -428,13 +428,13 @@ namespace Brarovo.Front.Api.EfstaAt.CashRegister
         {
             LogMethodInfo();
             var useLastEntry = SessionNumber == null;
-            var registerState = useLastEntry ? EfstaAtPlugin.DataStorage.GetCacheLastRegisterState() : EfstaAtPlugin.DataStorage.GetCacheRegisterState(SessionNumber.Value);
+            var registerState = useLastEntry ? EfstaAtPlugin.DataStorage.GetLastCashRegisterState() : EfstaAtPlugin.DataStorage.GetCashRegisterState(SessionNumber.Value);
             
-            var cacheSession = useLastEntry ? registerState.Session + 1 : SessionNumber;
-            var cashCacheSum = registerState?.Cache;
+            var session = useLastEntry ? registerState.Session + 1 : SessionNumber;
+            var cashSum = registerState?.Cash;
             var cashTotalIncomeSum = useLastEntry ? 0 : registerState?.TotalIncome;
 
-            return new CashRegisterResult(cashCacheSum, cashTotalIncomeSum, cacheSession);
+            return new CashRegisterResult(cashSum, cashTotalIncomeSum, session);
         }
 
         private CashRegisterResult GetCashRegisterData(TransactionCompletion transactionCompletion, Transaction transaction)
@@ -471,7 +471,7 @@ namespace Brarovo.Front.Api.EfstaAt.CashRegister
             return cashRegisterResult;
         }
 
-        private CacheRegisterState UpdateDBRegisterData(ChequeTask chequeTask)
+        private CashRegisterState UpdateDBRegisterData(ChequeTask chequeTask)
         {
             var sign = chequeTask.IsRefund ? -1 : 1;
 
@@ -501,13 +501,13 @@ namespace Brarovo.Front.Api.EfstaAt.CashRegister
             return UpdateDBRegisterData(sign * deltaCash, sign * chequeTask.ResultSum);
         }
 
-        private CacheRegisterState UpdateDBRegisterData(decimal deltaCache, decimal deltaTotal)
+        private CashRegisterState UpdateDBRegisterData(decimal deltaCash, decimal deltaTotal)
         {
             if (SessionNumber == null)
             {
-                return new CacheRegisterState();
+                return new CashRegisterState();
             }
-            return EfstaAtPlugin.DataStorage.CreateOrUpdateCacheRegisterState(SessionNumber.Value, deltaCache, deltaTotal);
+            return EfstaAtPlugin.DataStorage.CreateOrUpdateCashRegisterState(SessionNumber.Value, deltaCash, deltaTotal);
         }
 
         public CashRegisterDriverParameters GetCashRegisterDriverParameters()

@@ -116,21 +116,21 @@ namespace Brarovo.Front.Api.EfstaAt.LocalStorage
             return new StorageDataContext(connection);
         }
 
-        #region CacheRegisterState
+        #region CashRegisterState
         /// <summary>
         /// Adds the deltas to the session's totals and saves them. A session with no row starts
         /// from the cash of the highest-numbered session: last cash 100 with deltas 20 and 20
         /// stores cash 120, income 20.
         /// </summary>
-        public CacheRegisterState CreateOrUpdateCacheRegisterState(int sessionNumber, decimal deltaCache, decimal deltaTotalIncome)
+        public CashRegisterState CreateOrUpdateCashRegisterState(int sessionNumber, decimal deltaCash, decimal deltaTotalIncome)
         {
             using (var db = GetDataContext())
             {
-                return db.CreateOrUpdateRegisterState(sessionNumber, deltaCache, deltaTotalIncome);
+                return db.CreateOrUpdateRegisterState(sessionNumber, deltaCash, deltaTotalIncome);
             }
         }
 
-        public CacheRegisterState GetCacheRegisterState(int sessionNumber)
+        public CashRegisterState GetCashRegisterState(int sessionNumber)
         {
             using (var db = GetDataContext())
             {
@@ -138,7 +138,7 @@ namespace Brarovo.Front.Api.EfstaAt.LocalStorage
             }
         }
 
-        public CacheRegisterState GetCacheLastRegisterState()
+        public CashRegisterState GetLastCashRegisterState()
         {
             using (var db = GetDataContext())
             {
@@ -156,7 +156,7 @@ namespace Brarovo.Front.Api.EfstaAt.LocalStorage
             }
         }
 
-        public BillTransactionEntitiyItem TryGetBillTransaction(Guid orderId)
+        public BillTransactionEntityItem TryGetBillTransaction(Guid orderId)
         {
             using (var db = GetDataContext())
             {

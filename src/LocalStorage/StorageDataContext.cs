@@ -18,19 +18,19 @@ namespace Brarovo.Front.Api.EfstaAt.LocalStorage
 {
     internal sealed class StorageDataContext : DataContext
     {
-        private Table<CacheRegisterState> CacheRegisterStates => GetTable<CacheRegisterState>();
+        private Table<CashRegisterState> CashRegisterStates => GetTable<CashRegisterState>();
 
         private Table<PaymentTransactionEntityItem> PaymentTransactions => GetTable<PaymentTransactionEntityItem>();
 
         private Table<CachedOperationEntityItem> CachedOperations => GetTable<CachedOperationEntityItem>();
 
-        private Table<BillTransactionEntitiyItem> BillOperations => GetTable<BillTransactionEntitiyItem>();
+        private Table<BillTransactionEntityItem> BillOperations => GetTable<BillTransactionEntityItem>();
         
         public StorageDataContext(SqlCeConnection fileOrServerOrConnection) : base(fileOrServerOrConnection)
         {
         }
-        #region CacheRegisterState
-        public CacheRegisterState CreateOrUpdateRegisterState(int sessionNumber, decimal deltaCache, decimal deltaTotalIncome)
+        #region CashRegisterState
+        public CashRegisterState CreateOrUpdateRegisterState(int sessionNumber, decimal deltaCash, decimal deltaTotalIncome)
         {
             return ExecuteDatabaseOperation(() =>
             {
@@ -38,7 +38,7 @@ namespace Brarovo.Front.Api.EfstaAt.LocalStorage
                 // written by the SubmitChanges below together with the added deltas.
                 var state = TryGetRegisterState(sessionNumber);
 
-                state.Cache += deltaCache;
+                state.Cash += deltaCash;
                 state.TotalIncome += deltaTotalIncome;
 
                 SubmitChanges();
@@ -46,44 +46,44 @@ namespace Brarovo.Front.Api.EfstaAt.LocalStorage
             });
         }
 
-        public CacheRegisterState TryGetRegisterState(int sessionNumber)
+        public CashRegisterState TryGetRegisterState(int sessionNumber)
         {
             return ExecuteDatabaseOperation(() =>
             {
-                var entity = CacheRegisterStates.FirstOrDefault(x => x.Session == sessionNumber);
+                var entity = CashRegisterStates.FirstOrDefault(x => x.Session == sessionNumber);
 
                 if (entity == null)
                 {
                     // A new session inherits only the cash of the highest-numbered session and
-                    // TotalIncome is not set here, so last cash 80.00 gives Cache 80.00 and no
+                    // TotalIncome is not set here, so last cash 80.00 gives Cash 80.00 and no
                     // income carried over.
                     var latestState = TryGetLastRegisterState();
-                    entity = new CacheRegisterState
+                    entity = new CashRegisterState
                     {
                         Session = sessionNumber,
-                        Cache = latestState?.Cache ?? 0.0m
+                        Cash = latestState?.Cash ?? 0.0m
                     };
                     // The insert is only queued and reaches the database only if SubmitChanges
                     // later runs on this context, so a plain lookup of a new session returns an
                     // unsaved state.
-                    CacheRegisterStates.InsertOnSubmit(entity);
+                    CashRegisterStates.InsertOnSubmit(entity);
                 }
 
                 return entity;
             });
         }
 
-        public CacheRegisterState TryGetLastRegisterState()
+        public CashRegisterState TryGetLastRegisterState()
         {
             return ExecuteDatabaseOperation(() =>
             {
                 // The highest session number is taken as the latest; with an empty table an
                 // unsaved state with zero cash and zero income is returned instead.
-                var latestState = CacheRegisterStates.OrderByDescending(s => s.Session).FirstOrDefault();
+                var latestState = CashRegisterStates.OrderByDescending(s => s.Session).FirstOrDefault();
                 if (latestState == null)
                 {
-                    latestState = new CacheRegisterState();
-                    latestState.Cache = 0.0m;
+                    latestState = new CashRegisterState();
+                    latestState.Cash = 0.0m;
                     latestState.TotalIncome = 0.0m;
                 }
 
@@ -105,7 +105,7 @@ namespace Brarovo.Front.Api.EfstaAt.LocalStorage
 
                 if (entity == null)
                 {
-                    entity = new BillTransactionEntitiyItem();
+                    entity = new BillTransactionEntityItem();
                     entity.OrderId = orderId;
                     BillOperations.InsertOnSubmit(entity);
                 }
@@ -116,7 +116,7 @@ namespace Brarovo.Front.Api.EfstaAt.LocalStorage
             });
         }
 
-        public BillTransactionEntitiyItem TryGetBillTransaction(Guid orderId)
+        public BillTransactionEntityItem TryGetBillTransaction(Guid orderId)
         {
             return ExecuteDatabaseOperation(() =>
             {

@@ -4,13 +4,13 @@ using System.Data.Linq.Mapping;
 namespace Brarovo.Front.Api.EfstaAt.LocalStorage
 {
     [Table(Name = "BillTransaction")]
-    internal class BillTransactionEntitiyItem
+    internal class BillTransactionEntityItem
     {
         #region Constructor
 
-        public BillTransactionEntitiyItem() { }
+        public BillTransactionEntityItem() { }
 
-        public BillTransactionEntitiyItem(Guid orderId, string transactionInfo)
+        public BillTransactionEntityItem(Guid orderId, string transactionInfo)
         {
             OrderId = orderId;
             TransactionInfo = transactionInfo;
