@@ -202,7 +202,7 @@ namespace Brarovo.Front.Api.EfstaAt
 
                 // ReSharper disable once StringLiteralTypo
                 var transactionInfo = JsonConvert.DeserializeObject<TransactionInfo>(paymentTransactionInfo.TransactionInfo);
-                if (transactionInfo.Result == null || transactionInfo.Result.ResultCode == 0)
+                if (transactionInfo.Result == null || transactionInfo.Result.ResultCode == ResultCode.OK)
                 {
                     // If payment submitted on host but stored only on sender (maybe connection with host is missed),
                     // order recover can require payment repeat on host again and again, but task won't free.

@@ -6,7 +6,6 @@ using System.Text;
 using Brarovo.Front.Api.Data.Common;
 using Brarovo.Front.Api.Data.Security;
 using Brarovo.Front.Api.EfstaAt.Helpers;
-using EfstService = Brarovo.Front.Api.EfstaAt.EfstaAtProtocol;
 using Brarovo.Front.Api.EfstaAt.Resources;
 using System.Runtime.CompilerServices;
 using Brarovo.Front.Api.Exceptions;
@@ -32,8 +31,8 @@ namespace Brarovo.Front.Api.EfstaAt.EfstServices
         /// <summary>
         /// Connects to EFR service and registers a transaction.
         /// </summary>
-        internal static EfstService.RootTransactionCompletion Register(EfstService.Transaction tra) =>
-            Register<EfstService.RootTransactionCompletion>(new {Transaction = tra});
+        internal static EfstaAtProtocol.RootTransactionCompletion Register(EfstaAtProtocol.Transaction tra) =>
+            Register<EfstaAtProtocol.RootTransactionCompletion>(new {Transaction = tra});
 
         internal static string Render()
         {
@@ -65,15 +64,15 @@ namespace Brarovo.Front.Api.EfstaAt.EfstServices
         /// <param name="auditEvent"></param>
         /// <param name="user">User data (used by such events like PluginStarted, UserLogon, ...)</param>
         /// <param name="descriptionParams">Dynamic params which will be inserted into Dsc.</param>
-        internal static void RegisterAudit(EfstService.AuditEvent auditEvent, IUser user = null, params object[] descriptionParams)
+        internal static void RegisterAudit(EfstaAtProtocol.AuditEvent auditEvent, IUser user = null, params object[] descriptionParams)
         {
-            EfstService.Audit audit = EfstService.Factory.CreateAudit(auditEvent, user, descriptionParams);
+            EfstaAtProtocol.Audit audit = EfstaAtProtocol.Factory.CreateAudit(auditEvent, user, descriptionParams);
             if (EfstaAtPlugin.CacheService.CacheIfNotEmpty(audit))
                 return;
 
             try
             {
-                EfstService.RootAuditCompletion result = Register<EfstService.RootAuditCompletion>(new {Audit = audit});
+                EfstaAtProtocol.RootAuditCompletion result = Register<EfstaAtProtocol.RootAuditCompletion>(new {Audit = audit});
                 CheckError(result.AuditC.Result);
             }
             catch (Exception ex)
@@ -86,9 +85,9 @@ namespace Brarovo.Front.Api.EfstaAt.EfstServices
         /// <summary>
         /// Send a cached audit.
         /// </summary>
-        internal static EfstService.RootAuditCompletion ResendAudit(EfstService.Audit audit)
+        internal static EfstaAtProtocol.RootAuditCompletion ResendAudit(EfstaAtProtocol.Audit audit)
         {
-            return Register<EfstService.RootAuditCompletion>(new { Audit = audit });
+            return Register<EfstaAtProtocol.RootAuditCompletion>(new { Audit = audit });
         }
 
         /// <summary>
@@ -100,8 +99,8 @@ namespace Brarovo.Front.Api.EfstaAt.EfstServices
         /// <summary>
         /// Connects to EFR service and registers a void transaction.
         /// </summary>
-        internal static EfstService.RootTransactionCompletion RegisterVoid(EfstService.TransactionCompletion tra) =>
-            Call<EfstService.RootTransactionCompletion>(new EfstService.VoidingTransaction(tra),
+        internal static EfstaAtProtocol.RootTransactionCompletion RegisterVoid(EfstaAtProtocol.TransactionCompletion tra) =>
+            Call<EfstaAtProtocol.RootTransactionCompletion>(new EfstaAtProtocol.VoidingTransaction(tra),
                 GetFullUrl("register/void"));
 
         /// <summary>
@@ -109,13 +108,13 @@ namespace Brarovo.Front.Api.EfstaAt.EfstServices
         /// </summary>
         internal static void Configure()
         {
-            EfstService.Configuration cfg = EfstService.Factory.CreateConfiguration();
+            EfstaAtProtocol.Configuration cfg = EfstaAtProtocol.Factory.CreateConfiguration();
             if (EfstaAtPlugin.CacheService.CacheIfNotEmpty(cfg))
                 return;
 
             try
             {
-                EfstService.ConfigurationCompletion result = Call<EfstService.ConfigurationCompletion>(
+                EfstaAtProtocol.ConfigurationCompletion result = Call<EfstaAtProtocol.ConfigurationCompletion>(
                     new
                     {
                         Configuration = cfg
@@ -133,16 +132,16 @@ namespace Brarovo.Front.Api.EfstaAt.EfstServices
         /// <summary>
         /// Reconfigures EFR service with the device.
         /// </summary>
-        internal static EfstService.ConfigurationCompletion Reconfigure(EfstService.Configuration cfg) =>
-            Call<EfstService.ConfigurationCompletion>(new
+        internal static EfstaAtProtocol.ConfigurationCompletion Reconfigure(EfstaAtProtocol.Configuration cfg) =>
+            Call<EfstaAtProtocol.ConfigurationCompletion>(new
                 {
                     Configuration = cfg
                 },
                 GetEfrCfgUrl(cfg, logFullInfo: false));
 
-        static Uri GetEfrCfgUrl(EfstService.Configuration cfg, bool logFullInfo = true)
+        static Uri GetEfrCfgUrl(EfstaAtProtocol.Configuration cfg, bool logFullInfo = true)
         {
-            if (!Call<EfstService.ConfigurationCompletion>(null, GetFullUrl("cfg", "?RN=def"), "GET",
+            if (!Call<EfstaAtProtocol.ConfigurationCompletion>(null, GetFullUrl("cfg", "?RN=def"), "GET",
                     logFullInfo: logFullInfo, timeout: 2 * 1000).RN_TT)
                 return GetFullUrl("cfg", "?RN=def");
             return GetFullUrl("cfg",
@@ -152,16 +151,16 @@ namespace Brarovo.Front.Api.EfstaAt.EfstServices
         /// <summary>
         /// Gets state of EFR service to determine if the service is configured or it is not.
         /// </summary>
-        internal static EfstService.EfrState GetEfrState(bool logFullInfo = true) =>
-            Call<EfstService.EfrState>(null, GetFullUrl("state"), "GET", logFullInfo: logFullInfo, timeout: 2 * 1000);
+        internal static EfstaAtProtocol.EfrState GetEfrState(bool logFullInfo = true) =>
+            Call<EfstaAtProtocol.EfrState>(null, GetFullUrl("state"), "GET", logFullInfo: logFullInfo, timeout: 2 * 1000);
 
         /// <summary>
         /// Checks if a result is correct, logs warning or throws an exception.
         /// </summary>
-        internal static void CheckError(EfstService.Result result)
+        internal static void CheckError(EfstaAtProtocol.Result result)
         {
             // Если были ошибки, то бросаем exception
-            if ((int) result.ResultCode != 0)
+            if (result.ResultCode != EfstaAtProtocol.ResultCode.OK)
             {
                 Log.Error("Error occured." + Environment.NewLine +
                           $"  ResultCode: {result.ResultCode}{Environment.NewLine}" +

@@ -14,7 +14,7 @@ namespace Brarovo.Front.Api.EfstaAt.EfstServices
         private const string ServiceName = "EfstaService";
         private const string GetEfrAddressMethodName = nameof(GetEfrAddress);
         private const string SetEfrAddressMethodName = "SetEfrAddress";
-        private const int ModuleId = 21069701;
+        private const int ModuleId = EfstaAtPlugin.ModuleId;
 
         internal static IDisposable SubscribeAsServer()
         {

@@ -247,13 +247,13 @@ namespace Brarovo.Front.Api.EfstaAt.EfstaAtProtocol
 						lines.AddRange(GetOrderEntryLines(assignedModifier.Id, assignedModifier.Product, assignedModifier.Cost, assignedModifier.Amount, assignedModifier.Price, assignedModifier.TaxPercent, lineIndex, discountItems, assignedModifier.ResultSum));
 					}
 
-					var splitRatio = orderCompoundItem.SecondaryComponent != null
+					var componentAmount = orderCompoundItem.SecondaryComponent != null
 						? orderCompoundItem.Amount * 0.5M
 						: orderCompoundItem.Amount;
 
 					++lineIndex;
 					lines.AddRange(GetOrderEntryLines(primaryComponent.Id, primaryComponent.Product, primaryComponent.Cost, 
-						splitRatio, primaryComponent.Price, primaryComponent.TaxPercent, lineIndex, discountItems, primaryComponent.ResultSum));
+						componentAmount, primaryComponent.Price, primaryComponent.TaxPercent, lineIndex, discountItems, primaryComponent.ResultSum));
 					foreach (var primaryComponentModifier in primaryComponent.Modifiers.Where(item => !item.Deleted))
 					{
 						++lineIndex;
@@ -264,7 +264,7 @@ namespace Brarovo.Front.Api.EfstaAt.EfstaAtProtocol
 						continue;
 					}
 					++lineIndex;
-					lines.AddRange(GetOrderEntryLines(secondaryComponent.Id, secondaryComponent.Product, secondaryComponent.Cost, splitRatio, secondaryComponent.Price, secondaryComponent.TaxPercent, lineIndex, discountItems, secondaryComponent.ResultSum));
+					lines.AddRange(GetOrderEntryLines(secondaryComponent.Id, secondaryComponent.Product, secondaryComponent.Cost, componentAmount, secondaryComponent.Price, secondaryComponent.TaxPercent, lineIndex, discountItems, secondaryComponent.ResultSum));
 					foreach (var secondaryComponentModifier in secondaryComponent.Modifiers.Where(item => !item.Deleted))
 					{
 						++lineIndex;
@@ -284,8 +284,8 @@ namespace Brarovo.Front.Api.EfstaAt.EfstaAtProtocol
 
 			if (EfstaAtPlugin.DataStorage.HasPrePaymentTransactionInOrder(order.Id) && !isPrePayment)
 			{
-				var firstPrePaymentTransaction = EfstaAtPlugin.DataStorage.TryGetPaymentTransaction(order.Id).PrePayments;
-				foreach (var payment in JsonConvert.DeserializeObject<List<Payment>>(firstPrePaymentTransaction))
+				var prePayments = EfstaAtPlugin.DataStorage.TryGetPaymentTransaction(order.Id).PrePayments;
+				foreach (var payment in JsonConvert.DeserializeObject<List<Payment>>(prePayments))
 				{
 					++lineIndex;
 					var line = new PositionLine
@@ -480,19 +480,19 @@ namespace Brarovo.Front.Api.EfstaAt.EfstaAtProtocol
 		private static List<Payment> GetPayments(ChequeTask chequeTask)
 		{
 			var payments = new List<Payment>();
-			payments.AddRange(GetPaymentsList(chequeTask.CashPayments, param => "NU", IsCash: true));
+			payments.AddRange(GetPaymentsList(chequeTask.CashPayments, param => "NU", isCash: true));
 			payments.AddRange(GetPaymentsList(chequeTask.CardPayments, param => throw new PaymentActionFailedException(string.Format(EfstaAtResources.PaymentRegisterIdRequired, param))));
 			return payments;
 		}
 
-		private static List<Payment> GetPaymentsList(this List<ChequePayment> p, Func<string, string> OnEmptyPaymentRegisterId, bool IsCash = false)
+		private static List<Payment> GetPaymentsList(this List<ChequePayment> chequePayments, Func<string, string> onEmptyPaymentRegisterId, bool isCash = false)
 		{
-			return p.Select(cp => new Payment
+			return chequePayments.Select(cp => new Payment
 			{
-				PaymentGroup = string.IsNullOrEmpty(cp.PaymentRegisterId) ? OnEmptyPaymentRegisterId(cp.Name) : cp.PaymentRegisterId,
+				PaymentGroup = string.IsNullOrEmpty(cp.PaymentRegisterId) ? onEmptyPaymentRegisterId(cp.Name) : cp.PaymentRegisterId,
 				Description = cp.Name,
 				Amount = cp.Sum.ToMoneyString(),
-				IsCash = IsCash,
+				IsCash = isCash,
 			}).ToList();
 		}
 		#endregion Payments

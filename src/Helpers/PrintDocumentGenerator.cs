@@ -9,27 +9,27 @@ namespace Brarovo.Front.Api.EfstaAt.Helpers
 {
     internal static class PrintDocumentGenerator
     {
-        private const string defaultTag = "left";
-        internal static Document GetDocument(Document TextAfterChequeMarkup = null)
+        private const string DefaultTag = "left";
+        internal static Document GetDocument(Document textAfterChequeMarkup = null)
         {
             var result = GenerateBillDocument();
-            if (TextAfterChequeMarkup == null) return result;
-            UpdateReceiptContent(result, TextAfterChequeMarkup);
+            if (textAfterChequeMarkup == null) return result;
+            UpdateReceiptContent(result, textAfterChequeMarkup);
             return result;
         }
-        private static void UpdateReceiptContent(Document document, Document TextAfterChequeMarkup)
+        private static void UpdateReceiptContent(Document document, Document textAfterChequeMarkup)
         {
-            var additionalHeader = GetElements(TextAfterChequeMarkup, Settings.Default.AdditionalToFiscalReceiptHeaderStart, Settings.Default.AdditionalToFiscalReceiptHeaderEnd);
+            var additionalHeader = GetElements(textAfterChequeMarkup, Settings.Default.AdditionalToFiscalReceiptHeaderStart, Settings.Default.AdditionalToFiscalReceiptHeaderEnd);
             document.Markup.FirstNode.AddAfterSelf(additionalHeader);
-            var additionalBottom = GetElements(TextAfterChequeMarkup, Settings.Default.AdditionalToFiscalReceiptFooterStart, Settings.Default.AdditionalToFiscalReceiptFooterEnd);
+            var additionalBottom = GetElements(textAfterChequeMarkup, Settings.Default.AdditionalToFiscalReceiptFooterStart, Settings.Default.AdditionalToFiscalReceiptFooterEnd);
             document.Markup.LastNode.AddAfterSelf(additionalBottom);
         }
 
-        private static List<XElement> GetElements(Document TextAfterChequeMarkup, string start, string end)
+        private static List<XElement> GetElements(Document textAfterChequeMarkup, string start, string end)
         {
             if (string.IsNullOrEmpty(start) || string.IsNullOrEmpty(end)) return new List<XElement>();
-            var startSection = GetSectionByName(TextAfterChequeMarkup.Markup, start);
-            var endSection = GetSectionByName(TextAfterChequeMarkup.Markup, end);
+            var startSection = GetSectionByName(textAfterChequeMarkup.Markup, start);
+            var endSection = GetSectionByName(textAfterChequeMarkup.Markup, end);
             return GetXElementContents(startSection,endSection);
         }
 
@@ -50,7 +50,7 @@ namespace Brarovo.Front.Api.EfstaAt.Helpers
             var sourceData = EfstaAtService.Render();
             PluginContext.Log.Info("SourceData: " + sourceData);
             var lines = sourceData.Split('\n');
-            var tag = defaultTag;
+            var tag = DefaultTag;
             foreach (var line in lines)
             {
                 switch (line)
@@ -68,14 +68,14 @@ namespace Brarovo.Front.Api.EfstaAt.Helpers
                         continue;
                     case "@i":
                         //not supported
-                        tag = defaultTag;
+                        tag = DefaultTag;
                         continue;
                     case "":
                         tag = "np"; //new paragraph (empty line)
                         break;
                 }
                 yield return new XElement(tag, line);
-                tag = defaultTag;
+                tag = DefaultTag;
             }
         }
 

@@ -40,14 +40,12 @@ namespace Brarovo.Front.Api.EfstaAt.Helpers
 
         internal static string GetCurrencySymbol()
         {
-            var restaurant = CurrentRestaurant;
-            return restaurant.Currency.FormatInfo.CurrencySymbol;
+            return CurrentRestaurant.Currency.FormatInfo.CurrencySymbol;
         }
 
         internal static string GetCompanyName()
         {
-            var restaurant = CurrentRestaurant;
-            return restaurant.LegalName;
+            return CurrentRestaurant.LegalName;
         }
 
         internal static string TransactionLocation
@@ -152,13 +150,11 @@ namespace Brarovo.Front.Api.EfstaAt.Helpers
         }
         private static System.DateTime GetDateTillForReport(System.DateTime dateFrom)
         {
-            var result = System.DateTime.Now;
             if(!(System.DateTime.Now.Subtract(dateFrom).TotalDays > 1.0))
             {
                 return dateFrom.AddDays(1.0).AddSeconds(-1.0);
             }
-            result = dateFrom.AddMonths(1);
-            return result.AddSeconds(-1.0);
+            return dateFrom.AddMonths(1).AddSeconds(-1.0);
         }
 
         private static Window OpenFileDialogWindow()

@@ -74,8 +74,8 @@ namespace Brarovo.Front.Api.EfstaAt.Helpers
             // all later defaults.
             var defaultSettings = new CashRegisterSettings
             {
-                FactoryCode = @"EFSTA [AT]",
-                Description = @"EFSTA [AT]",
+                FactoryCode = EfstaAtFactory.CodeName,
+                Description = EfstaAtFactory.CodeName,
                 Settings = new List<DeviceSetting>
                 {
                     DefaultHost,

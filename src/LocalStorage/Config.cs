@@ -15,7 +15,7 @@ namespace Brarovo.Front.Api.EfstaAt.LocalStorage
         public string Host { get; set; } = "localhost";
 
         [XmlElement]
-        public int Port { get; set; } = 5618;
+        public int Port { get; set; } = Helpers.SettingsHelpers.DefaultPortNumber;
 
         [XmlElement]
         public string ImageUrl { get; set; } = "https://www.vendor.example/logo.png?width=500&height=156";

@@ -50,7 +50,7 @@ namespace Brarovo.Front.Api.EfstaAt.Subscriptions
                     EfstaAtService.Configure();
                     EfstaAtService.RegisterAudit(AuditEvent.RestaurantPropertiesChanged);
                 }));
-            subscriptions.Add(PluginContext.Notifications.CurrentCultureChanged.Subscribe(xc => ReinitializeCultureSubscribe(xc.Item1, xc.Item2)));
+            subscriptions.Add(PluginContext.Notifications.CurrentCultureChanged.Subscribe(cultures => ReinitializeCultureSubscribe(cultures.Item1, cultures.Item2)));
             subscriptions.Add(OrderHelpers.SubscribeOnOrderChanges());
             return subscriptions;
         }

@@ -50,7 +50,6 @@ namespace Brarovo.Front.Api.EfstaAt.Ui
             Dispatcher.CurrentDispatcher.UnhandledException += (s, e) =>
             {
                 PluginContext.Log.Error("Unhandled exception in the UI thread", e.Exception);
-                return;
             };
             var window = CreateChildWindow();
             if ( window == null )
