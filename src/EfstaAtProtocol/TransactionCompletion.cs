@@ -32,7 +32,7 @@ namespace Brarovo.Front.Api.EfstaAt.EfstaAtProtocol {
 
     internal class VoidingTransaction : TransactionCompletion {
         [JsonProperty("_")]
-        internal string Tra { get; set; } = "Tra";
+        internal string TypeName { get; set; } = "Tra";
 
         public VoidingTransaction(TransactionCompletion source) {
             SequenceNumber = source.SequenceNumber;
